@@ -13,4 +13,20 @@ namespace ManagedCode
         public static IDictionary<uint, XmlEditor> Editors = new Dictionary<uint, XmlEditor>();
         public static IDictionary<XmlEditor, long> XmlDocs = new Dictionary<XmlEditor, long>();
     }
+
+    public static class XPathEvaluatorWrapper
+    {
+        // The call FrameMaker makes when it loads the wrapper.
+        public static IFMInternalTaskExecuter Start()
+        {
+            c.ModuleUninitializer._ModuleUninitializer.AddHandler(delegate
+            {
+                foreach (XmlEditor editor in Globals.Editors.Values)
+                    editor.EntityResolver.Dispose();
+                Globals.Editors.Clear();
+                Globals.XmlDocs.Clear();
+            });
+            return new Tasker();
+        }
+    }
 }
