@@ -40,7 +40,7 @@ foreach (XmlEditor editor in editors)
     unsafe
     {
         byte* srcDir = editor.EntityResolver.GetSrcDir();
-        Console.WriteLine($"Resolver: app name {Marshal.PtrToStringUTF8((IntPtr)editor.EntityResolver.GetAppName())}, source directory {Marshal.PtrToStringUTF8((IntPtr)srcDir)}");
+        Console.WriteLine($"Resolver: app name {Marshal.PtrToStringUTF8((IntPtr)editor.EntityResolver.GetAppName())}, source directory {Marshal.PtrToStringUTF8((IntPtr)srcDir)}, chapter.ent resolves to {editor.EntityResolver.ResolveUri(null, "chapter.ent")}");
         FrameMakerSession.F_Free(srcDir);
     }
 }

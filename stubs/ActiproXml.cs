@@ -9,6 +9,7 @@ namespace ActiproSoftware.Text.Languages.Xml
         void SetAppName(byte* appName);
         byte* GetAppName();
         byte* GetSrcDir();
+        string ResolveUri(string baseUri, string relativeUri);
     }
 
     public interface IFsa

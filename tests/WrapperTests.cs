@@ -139,4 +139,17 @@ public unsafe class WrapperTests
         Assert.Empty(Globals.Editors);
         Assert.Empty(Globals.XmlDocs);
     }
+
+    [Fact]
+    public void ResolveUriTakesARelativeEntityAgainstTheBaseUriOrTheDocumentsDirectory()
+    {
+        string path = NewFile(), moved = NewFile();
+        IXmlEntityResolver resolver = m_tasker.GetEditor(path, true).EntityResolver;
+        string directory = Path.GetDirectoryName(path), movedDirectory = Path.GetDirectoryName(moved);
+        Assert.Equal(Path.Combine(directory, "chapter.ent"), resolver.ResolveUri(null, "chapter.ent"));
+        Assert.Equal(Path.Combine(movedDirectory, "chapter.ent"), resolver.ResolveUri(moved, "chapter.ent"));
+        Assert.Equal(moved, resolver.ResolveUri(path, moved));
+        FrameMakerSession.Set(ActiveDoc(), 20, moved);
+        Assert.Equal(Path.Combine(movedDirectory, "chapter.ent"), resolver.ResolveUri(null, "chapter.ent"));
+    }
 }

@@ -5,6 +5,7 @@ using System.Runtime.ExceptionServices;
 
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using ActiproSoftware.Text;
 using ActiproSoftware.Text.Languages.Xml;
 
@@ -58,6 +59,23 @@ namespace ManagedCode.EntityResolver
             extns.F_ApiViewDeallocate(strTemp, KprotoCC);
 
             return result;
+        }
+
+        unsafe public string ResolveUri(string baseUri, string relativeUri)
+        {
+            byte* srcDir = GetSrcDir();
+            startCache(srcDir);
+            string srcDirPath = extns.FramePointerToStringUnicode(srcDir);
+            extns.F_Free(srcDir);
+
+            string resolvedPath = relativeUri;
+            if (updatePathsFromCache(baseUri, ref resolvedPath) == 1)
+                return resolvedPath;
+
+            if (!Path.IsPathRooted(relativeUri))
+                resolvedPath = Path.Join(String.IsNullOrEmpty(baseUri) ? srcDirPath : Path.GetDirectoryName(baseUri), relativeUri);
+            updatePathsInCache(baseUri, relativeUri, resolvedPath);
+            return resolvedPath;
         }
 
         #region private
