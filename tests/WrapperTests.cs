@@ -5,7 +5,7 @@ using System.Reflection;
 using ActiproSoftware.Text.Languages.Xml;
 using Adobe.FrameMaker;
 using Adobe.FrameMaker.XPathEvaluator;
-using c;
+using CrtImplementationDetails;
 using ManagedCode;
 using Xunit;
 

@@ -19,7 +19,7 @@ namespace ManagedCode
         // The call FrameMaker makes when it loads the wrapper.
         public static IFMInternalTaskExecuter Start()
         {
-            c.ModuleUninitializer._ModuleUninitializer.AddHandler(delegate
+            CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(delegate
             {
                 foreach (XmlEditor editor in Globals.Editors.Values)
                     editor.EntityResolver.Dispose();

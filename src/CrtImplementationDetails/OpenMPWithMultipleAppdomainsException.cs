@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace c
+namespace CrtImplementationDetails
 {
     [SerializableAttribute]
     internal class OpenMPWithMultipleAppdomainsException : Exception
