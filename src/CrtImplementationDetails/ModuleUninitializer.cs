@@ -18,10 +18,9 @@ namespace CrtImplementationDetails
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
-                RuntimeHelpers.PrepareDelegate(handler);
                 // mark method for pre-jitting
+                RuntimeHelpers.PrepareDelegate(handler);
                 this.Push(handler);
             }
             finally
@@ -56,7 +55,6 @@ namespace CrtImplementationDetails
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 foreach (EventHandler tempHandler in this)
                     tempHandler(source, arguments);
