@@ -27,17 +27,16 @@ namespace XPathEvaluatorWrapperManaged.Tasker
         {
         }
 
-        public virtual XmlEditor GetEditor(string pp, [MarshalAs(UnmanagedType.U1)] bool openDoc)
+        public virtual XmlEditor GetEditor(string path, [MarshalAs(UnmanagedType.U1)] bool openDoc)
         {
             XmlEditor result = null;
-            if (String.IsNullOrEmpty(pp))
+            if (String.IsNullOrEmpty(path))
                 return result;
-            bool doOpen = true;
-            uint srcDocId = extns.friendlyFMGetOpenDoc(pp);
+            uint srcDocId = extns.friendlyFMGetOpenDoc(path);
             if (srcDocId == 0)
             {
-                if (openDoc != doOpen) return result;
-                srcDocId = extns.friendlyFMOpenDraw(pp);
+                if (!openDoc) return result;
+                srcDocId = extns.friendlyFMOpenDraw(path);
                 if (srcDocId == 0) return result;
             }
              
@@ -86,19 +85,18 @@ namespace XPathEvaluatorWrapperManaged.Tasker
 
         public virtual Int32 GetActiveDocIntProp(string prop)
         {
-            var propName = getPropIdentifier(prop);
+            var propId = getPropIdentifier(prop);
             var target = extns.F_ApiViewGetId(0, 0, kActiveDoc);
-            Int32 result = extns.F_ApiViewGetInt(0, target, propName);
-            return result;
+            return extns.F_ApiViewGetInt(0, target, propId);
         }
 
         unsafe public virtual String GetActiveDocStringProp(String prop)
         {
             string result = null;
-            var propName = getPropIdentifier(prop);
+            var propId = getPropIdentifier(prop);
             var target = extns.F_ApiViewGetId(0, 0, kActiveDoc);
             if (target == 0) return result;
-            byte* strTemp = extns.F_ApiViewGetString(0, target, propName);
+            byte* strTemp = extns.F_ApiViewGetString(0, target, propId);
 
             if ((strTemp != null) && (*strTemp != 0))
             {
@@ -113,18 +111,17 @@ namespace XPathEvaluatorWrapperManaged.Tasker
 
         public virtual Int32 GetActiveSessionIntProp(string prop)
         {
-            var propName = getPropIdentifier(prop);
-            Int32 result = extns.F_ApiViewGetInt(0, 0, propName);
-            return result;
+            var propId = getPropIdentifier(prop);
+            return extns.F_ApiViewGetInt(0, 0, propId);
         }
 
         unsafe public virtual String GetActiveSessionStringProp(String prop)
         {
             string result = null;
-            var propName = getPropIdentifier(prop);
+            var propId = getPropIdentifier(prop);
             var activeDoc = extns.F_ApiViewGetId(0, 0, kActiveDoc);
             if (activeDoc == 0) return result;
-            byte* strTemp = extns.F_ApiViewGetString(0, 0, propName);
+            byte* strTemp = extns.F_ApiViewGetString(0, 0, propId);
 
             if ((strTemp != null) && (*strTemp != 0))
             {
@@ -194,7 +191,7 @@ namespace XPathEvaluatorWrapperManaged.Tasker
             var activeDoc = extns.F_ApiViewGetId(0, 0, kActiveDoc);
             if (activeDoc == 0) return false;
             var isTracking = extns.F_ApiViewGetInt(0, activeDoc, KIntPropIsTracking);
-            return (isTracking == 0) ? true : false;
+            return isTracking == 0;
         }
     }//class
 }//namespace
