@@ -33,11 +33,11 @@ namespace ManagedCode.Fsa
 
         unsafe public virtual void Compile(string wRegex)
         {
-            byte** pstrictFsa = (byte**)extns.@new(sizeof(byte*));
-            byte** plooseFsa = (byte**)extns.@new(sizeof(byte*));
+            void** pstrictFsa = (void**)extns.@new(sizeof(void*));
+            void** plooseFsa = (void**)extns.@new(sizeof(void*));
 
             byte* wRegexUtf8 = extns.StringToFramePointerUnicode(wRegex);
-            extns.F_ApiViewCreateFsa(wRegexUtf8, (void**)pstrictFsa, (void**)plooseFsa);
+            extns.F_ApiViewCreateFsa(wRegexUtf8, pstrictFsa, plooseFsa);
             this.strictFsa = *pstrictFsa;
             this.looseFsa = *plooseFsa;
             extns.delete(pstrictFsa);
