@@ -18,7 +18,7 @@ namespace ManagedCode.EntityResolver
 
         unsafe public static XmlEntityResolver New()
         {
-            return (new XmlEntityResolver());
+            return new XmlEntityResolver();
         }
 
         unsafe public void SetSourceDocId(uint srcDocId)
